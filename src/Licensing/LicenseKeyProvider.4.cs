@@ -1,0 +1,348 @@
+namespace Licensing
+{
+    using ProtectionRuntime;
+    using System;
+    using System.ComponentModel;
+    using System.IO;
+    using System.Runtime.CompilerServices;
+    using System.Security.Cryptography;
+    using System.Text;
+    using System.Threading;
+
+    internal partial class LicenseKeyProvider : LicenseProvider
+    {
+        internal static string BuildFingerprint(bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF, bool useStoredValue)
+        {
+            bool lockTaken = false;
+            string result;
+            object lockObject = null;
+            try
+            {
+                // The lock is entered with the lockTaken flag, so the finally block releases it
+                // only if it was actually acquired, including when Enter itself throws.
+                Monitor.Enter(lockObject = LicenseKeyProvider.ContextLock, ref lockTaken);
+                // A stored value is used only when it is non-null and at least 29 characters long.
+                // Anything shorter is ignored and the fingerprint is built from the flags alone.
+                if (useStoredValue && LicenseKeyProvider.fa37CWabLg != null && LicenseKeyProvider.fa37CWabLg.Length >= 29)
+                {
+                    LicenseKeyProvider.XrHj5jrh3m(LicenseKeyProvider.fa37CWabLg, includeA, includeB, includeC, includeD, includeE, includeF);
+                }
+                string text = "";
+                if (includeE)
+                {
+                    // Indexes up to 15 are read from TCEWRy0QW's output across the branches, so
+                    // that output must be at least 16 bytes long.
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.cNV7m8c8no()));
+                    text = array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                }
+                else
+                {
+                    text = CryptoHelpers.sTYiUKU92(1734);
+                }
+                if (includeA)
+                {
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.Jlb7j00h2L()));
+                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                }
+                else
+                {
+                    // When a source is excluded, its two bytes come from the text built so far.
+                    // Each segment therefore depends on the ones before it, and reordering or
+                    // changing any earlier step changes every later segment.
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
+                    text += array[6].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text = text + array[7].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                }
+                if (includeB)
+                {
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.RTj71v882F()));
+                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                }
+                else
+                {
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
+                    text += array[15].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text = text + array[7].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                }
+                if (includeC)
+                {
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.gFx77ERmLu()));
+                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                }
+                else
+                {
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
+                    text += array[2].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text = text + array[14].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                }
+                if (includeD)
+                {
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.FqT7iDdQMx()));
+                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                }
+                else
+                {
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
+                    text += array[1].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text = text + array[9].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                }
+                // The last segment gets no trailing separator, unlike the five before it.
+                if (includeF)
+                {
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.cB27Wdcpdy()));
+                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text += array[11].ToString(CryptoHelpers.sTYiUKU92(1726));
+                }
+                else
+                {
+                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
+                    text += array[6].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    text += array[8].ToString(CryptoHelpers.sTYiUKU92(1726));
+                }
+                result = text;
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    Monitor.Exit(lockObject);
+                }
+            }
+            return result;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static string AesEncryptToBase64(string plainText)
+        {
+            byte[] key = new byte[32]
+            {
+                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
+                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
+                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
+                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
+            };
+            byte[] iv = new byte[16]
+            {
+                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
+                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
+            };
+            SymmetricAlgorithm algorithm = CryptoHelpers.rhnmiCDO9();
+            algorithm.Mode = CipherMode.CBC;
+            ICryptoTransform transform = algorithm.CreateEncryptor(key, iv);
+            MemoryStream memoryStream = new MemoryStream();
+            CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Write);
+            byte[] input = Encoding.Unicode.GetBytes(plainText);
+            cryptoStream.Write(input, 0, input.Length);
+            // FlushFinalBlock writes the padded last block. Without it ToArray would return the
+            // output without that block.
+            cryptoStream.FlushFinalBlock();
+            byte[] output = memoryStream.ToArray();
+            memoryStream.Close();
+            cryptoStream.Close();
+            return Convert.ToBase64String(output);
+        }
+
+        /// <summary>
+        /// With updateState false this neither rebuilds ComputedKey nor applies KeyPrefix nor sets
+        /// Description, so it returns the key without changing shared state.
+        /// </summary>
+        internal static string ComputeLicenseKey(bool updateState)
+        {
+            if (updateState)
+            {
+                LicenseKeyProvider.BuildComputedKey();
+            }
+            string text = CryptoHelpers.sTYiUKU92(1764);
+            if (updateState && LicenseKeyProvider.KeyPrefix.Length > 0)
+            {
+                text = LicenseKeyProvider.KeyPrefix + text;
+            }
+            text = LicenseKeyProvider.AesEncryptToBase64(text);
+            // The Base64 text is ASCII, so in UTF-16 each character takes two bytes. The 16 bytes
+            // taken here cover only the first 8 Base64 characters.
+            byte[] array = Encoding.Unicode.GetBytes(text);
+            text = "";
+            for (int i = 0; i < 16; i++)
+            {
+                text += array[i].ToString(CryptoHelpers.sTYiUKU92(1726));
+            }
+            text = CryptoHelpers.sTYiUKU92(1848) + text + CryptoHelpers.sTYiUKU92(1854);
+            // Each Insert shifts later characters right by one, so the offsets already count the
+            // separators added before them. They must run in ascending order: after inserting at
+            // 9, the next group starts at 10 and the next separator lands at 14, giving
+            // four-character groups.
+            text = text.Insert(9, CryptoHelpers.sTYiUKU92(60));
+            text = text.Insert(14, CryptoHelpers.sTYiUKU92(60));
+            text = text.Insert(19, CryptoHelpers.sTYiUKU92(60));
+            text = text.Insert(24, CryptoHelpers.sTYiUKU92(60));
+            if (updateState)
+            {
+                LicenseKeyProvider.Description = text;
+            }
+            return text;
+        }
+
+        internal static string BuildComputedKey()
+        {
+            LicenseKeyProvider.ComputedKey = "";
+            // A value of at least 29 characters is used as is. Otherwise the sources are tried in
+            // order, each only if the previous one throws. If all fail, the base is empty, but the
+            // suffix, prefix and formatting still apply, so a key is always produced.
+            if (LicenseKeyProvider.kZj7z1TQqt != null && LicenseKeyProvider.kZj7z1TQqt.Length >= 29)
+            {
+                LicenseKeyProvider.ComputedKey = LicenseKeyProvider.kZj7z1TQqt;
+            }
+            else
+            {
+                try
+                {
+                    LicenseKeyProvider.ComputedKey = LicenseKeyProvider.gFx77ERmLu();
+                }
+                catch
+                {
+                    try
+                    {
+                        LicenseKeyProvider.ComputedKey = LicenseKeyProvider.vsq7I3a8gl();
+                    }
+                    catch
+                    {
+                        try
+                        {
+                            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.Jlb7j00h2L();
+                        }
+                        catch
+                        {
+                            LicenseKeyProvider.ComputedKey = "";
+                        }
+                    }
+                }
+            }
+            LicenseKeyProvider.ComputedKey += CryptoHelpers.sTYiUKU92(1860);
+            if (LicenseKeyProvider.KeyPrefix.Length > 0)
+            {
+                LicenseKeyProvider.ComputedKey = LicenseKeyProvider.KeyPrefix + LicenseKeyProvider.ComputedKey;
+            }
+            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.AesEncryptToBase64(LicenseKeyProvider.ComputedKey);
+            byte[] array = Encoding.Unicode.GetBytes(LicenseKeyProvider.ComputedKey);
+            LicenseKeyProvider.ComputedKey = "";
+            for (int i = 0; i < 16; i++)
+            {
+                LicenseKeyProvider.ComputedKey += array[i].ToString(CryptoHelpers.sTYiUKU92(1726));
+            }
+            LicenseKeyProvider.ComputedKey = CryptoHelpers.sTYiUKU92(1848) + LicenseKeyProvider.ComputedKey + CryptoHelpers.sTYiUKU92(1854);
+            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(9, CryptoHelpers.sTYiUKU92(60));
+            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(14, CryptoHelpers.sTYiUKU92(60));
+            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(19, CryptoHelpers.sTYiUKU92(60));
+            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(24, CryptoHelpers.sTYiUKU92(60));
+            return LicenseKeyProvider.ComputedKey;
+        }
+
+        /// <summary>
+        /// Any failure yields 0, so callers cannot tell a failed read from a stored value of 0.
+        /// </summary>
+        internal static uint SafeGetInt(string path, string name, string source)
+        {
+            uint result;
+            try
+            {
+                uint num = LicenseKeyProvider.utP7qUPQNN(source, path, name);
+                result = num;
+            }
+            catch
+            {
+                result = 0u;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Any failure yields an empty string, including the exception ReadNativeFile throws when
+        /// the file cannot be opened.
+        /// </summary>
+        internal static string SafeReadString(string basePath, string suffix)
+        {
+            string result;
+            try
+            {
+                result = LicenseKeyProvider.ReadNativeFile(basePath, suffix);
+            }
+            catch
+            {
+                result = "";
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The key size is fixed at construction, before the XML key is loaded into the package.
+        /// </summary>
+        internal static LicenseKeyProvider.KeyPackage CreateVerifier(string xml, int keySize)
+        {
+            LicenseKeyProvider.KeyPackage keyPackage = new LicenseKeyProvider.KeyPackage(keySize);
+            keyPackage.FromXmlString(xml);
+            return keyPackage;
+        }
+
+        internal static bool VerifySignature(LicenseKeyProvider.KeyPackage keyPackage, byte[] data, byte[] signature)
+        {
+            return keyPackage.jUQbw6ASlN(data, signature);
+        }
+
+        internal static byte[] ReadFileBytes(string path)
+        {
+            byte[] result;
+            using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                int num = 0;
+                long length = fileStream.Length;
+                int num2 = (int)length;
+                byte[] array = new byte[num2];
+                // Read may return fewer bytes than requested, so reading continues until the whole
+                // reported length has been filled.
+                while (num2 > 0)
+                {
+                    int num3 = fileStream.Read(array, num, num2);
+                    num += num3;
+                    num2 -= num3;
+                }
+                result = array;
+            }
+            return result;
+        }
+
+        public static void WriteFileBytes(string path, byte[] data)
+        {
+            // FileMode.Create truncates an existing file before writing. Other readers are allowed
+            // while it is open.
+            using (FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
+            {
+                fileStream.Write(data, 0, data.Length);
+            }
+        }
+
+        private static string ReadNativeFile(string basePath, string suffix)
+        {
+            uint handle = LicenseKeyProvider.FmcjxjfB28(basePath + CryptoHelpers.sTYiUKU92(1944) + suffix, LicenseKeyProvider.ngl7Eae2U2, 1u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
+            // A handle equal to uint.MaxValue is treated as failure, and the base path is thrown
+            // as the exception message.
+            if (handle != uint.MaxValue)
+            {
+                uint size = LicenseKeyProvider.vXMj3yrinx(handle, IntPtr.Zero);
+                byte[] buffer = new byte[(long)size];
+                uint bytesRead = 0u;
+                LicenseKeyProvider.jlTjAw7am4(handle, buffer, size, ref bytesRead, IntPtr.Zero);
+                LicenseKeyProvider.k36jCvv8up(handle);
+                // The whole buffer, sized from the reported length, is decoded as ASCII, so any
+                // byte above 0x7F becomes '?'.
+                return Encoding.ASCII.GetString(buffer, 0, buffer.Length);
+            }
+            throw new Exception(basePath);
+        }
+    }
+
+}
