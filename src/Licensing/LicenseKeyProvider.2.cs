@@ -55,7 +55,7 @@ namespace Licensing
             // BitConverter.ToString writes two uppercase hex digits per byte. Every occurrence of
             // the string from GetString(60) is then removed.
             return BitConverter.ToString(hash).Replace(
-				ProtectionRuntime.CryptoHelpers.GetString(60),
+				ProtectionRuntime.CryptoHelpers.DecryptString(60),
 				"");
         }
 
@@ -89,9 +89,9 @@ namespace Licensing
 
 					Assembly.GetExecutingAssembly().CodeBase;
                 // Replace removes every occurrence of this string, not just the leading one.
-                if (CodeBase.StartsWith(ProtectionRuntime.CryptoHelpers.GetString(66)))
+                if (CodeBase.StartsWith(ProtectionRuntime.CryptoHelpers.DecryptString(66)))
                 {
-                    CodeBase = CodeBase.Replace(ProtectionRuntime.CryptoHelpers.GetString(66),
+                    CodeBase = CodeBase.Replace(ProtectionRuntime.CryptoHelpers.DecryptString(66),
 						"");
                 }
                 else
@@ -150,8 +150,8 @@ namespace Licensing
             if (max < 0)
             {
                 throw new Exception(
-					ProtectionRuntime.CryptoHelpers.GetString(86) + max.ToString() +
-					ProtectionRuntime.CryptoHelpers.GetString(112));
+					ProtectionRuntime.CryptoHelpers.DecryptString(86) + max.ToString() +
+					ProtectionRuntime.CryptoHelpers.DecryptString(112));
             }
 
             uint t = rngStateA ^ (rngStateA << 11);
@@ -190,7 +190,7 @@ namespace Licensing
             if (min > max)
             {
                 throw new Exception(
-					ProtectionRuntime.CryptoHelpers.GetString(164));
+					ProtectionRuntime.CryptoHelpers.DecryptString(164));
             }
 
             uint t = rngStateA ^ (rngStateA << 11);
@@ -487,8 +487,8 @@ namespace Licensing
                 // UInt64, as the session's message ID.
                 ulong localMessageID = BitConverter.ToUInt64(sharedKey, 0);
                 byte[] clientIP = Encoding.Unicode.GetBytes(BuildFingerprint(true, true, true, true, true, true, true));
-                string AuxClientIP = GetOverrideAddress();
-                if (AuxClientIP != null && AuxClientIP.Length > 0 && AuxClientIP != ProtectionRuntime.CryptoHelpers.GetString(230))
+                string AuxClientIP = GetMachineKey();
+                if (AuxClientIP != null && AuxClientIP.Length > 0 && AuxClientIP != ProtectionRuntime.CryptoHelpers.DecryptString(230))
                 {
                     clientIP = Encoding.Unicode.GetBytes(AuxClientIP);
                 }
@@ -532,7 +532,7 @@ namespace Licensing
                 }
 
                 byte[] decryptResult = new byte[0];
-                SymmetricAlgorithm mAES = ProtectionRuntime.CryptoHelpers.CreateCipher();
+                SymmetricAlgorithm mAES = ProtectionRuntime.CryptoHelpers.CreateSymmetricAlgorithm();
                 mAES.Mode = CipherMode.CBC;
                 // A wrong key, a wrong IV or bad padding throws on FlushFinalBlock and ends in the
                 // catch.
@@ -676,8 +676,8 @@ namespace Licensing
                 theRandom.GetBytes(sharedKey);
                 ulong localMessageID = BitConverter.ToUInt64(sharedKey, 0);
                 byte[] clientIP = Encoding.Unicode.GetBytes(BuildFingerprint(true, true, true, true, true, true, true));
-                string AuxClientIP = GetOverrideAddress();
-                if (AuxClientIP != null && AuxClientIP.Length > 0 && AuxClientIP != ProtectionRuntime.CryptoHelpers.GetString(230))
+                string AuxClientIP = GetMachineKey();
+                if (AuxClientIP != null && AuxClientIP.Length > 0 && AuxClientIP != ProtectionRuntime.CryptoHelpers.DecryptString(230))
                 {
                     clientIP = Encoding.Unicode.GetBytes(AuxClientIP);
                 }
@@ -779,7 +779,7 @@ namespace Licensing
                             session.TcpBinding.MaxConnections = 4500;
                             session.Credential = clientCrendential;
 
-                            OnlineSession.Register(session.EndpointKey, session);
+                            OnlineSession.Register(session.SessionKey, session);
 
                             session.KeepAliveTimer =
                                 new Timer(
@@ -787,7 +787,7 @@ namespace Licensing
                                     null,
                                     iCheckConnIdleTime * 1000, iCheckConnIdleTime * 1000);
 
-                            machineEPString = session.EndpointKey;
+                            machineEPString = session.SessionKey;
                             return true;
                         }
                         else
@@ -928,8 +928,8 @@ namespace Licensing
                         record = new LicenseRecord();
 
                     record.Email =
-                        hardwareId + ProtectionRuntime.CryptoHelpers.GetString(284) +
-                        licenseUrl + ProtectionRuntime.CryptoHelpers.GetString(284) +
+                        hardwareId + ProtectionRuntime.CryptoHelpers.DecryptString(284) +
+                        licenseUrl + ProtectionRuntime.CryptoHelpers.DecryptString(284) +
                         cachedKey;
                     record.Company =
                         Convert.ToBase64String(Encoding.Unicode.GetBytes(cachedFallbackKey));

@@ -89,7 +89,7 @@ namespace Licensing
 				// passes.
 				if (n.AllowedMismatches - v < 0)
 				{
-					u = BuildAlternateFingerprint(n.FeatureFlag06, n.FeatureFlag07, n.FeatureFlag32, n.FeatureFlag29, n.FeatureFlag30, n.FeatureFlag08, true);
+					u = BuildHardwareId(n.FeatureFlag06, n.FeatureFlag07, n.FeatureFlag32, n.FeatureFlag29, n.FeatureFlag30, n.FeatureFlag08, true);
 					// When this fingerprint has another length, v keeps the count from the
 					// previous pass.
 					if (u.Length == 29)
@@ -122,7 +122,7 @@ namespace Licensing
 					}
 					if (n.AllowedMismatches - v < 0)
 					{
-						u = BuildFallbackFingerprint(n.FeatureFlag06, n.FeatureFlag07, n.FeatureFlag32, n.FeatureFlag29, n.FeatureFlag30, n.FeatureFlag08, true);
+						u = BuildSecondaryId(n.FeatureFlag06, n.FeatureFlag07, n.FeatureFlag32, n.FeatureFlag29, n.FeatureFlag30, n.FeatureFlag08, true);
 						if (u.Length == 29)
 						{
 							v = 0;

@@ -23,86 +23,86 @@ namespace Licensing
                 Monitor.Enter(lockObject = LicenseKeyProvider.ContextLock, ref lockTaken);
                 // A stored value is used only when it is non-null and at least 29 characters long.
                 // Anything shorter is ignored and the fingerprint is built from the flags alone.
-                if (useStoredValue && LicenseKeyProvider.fa37CWabLg != null && LicenseKeyProvider.fa37CWabLg.Length >= 29)
+                if (useStoredValue && LicenseKeyProvider.cachedKey != null && LicenseKeyProvider.cachedKey.Length >= 29)
                 {
-                    LicenseKeyProvider.XrHj5jrh3m(LicenseKeyProvider.fa37CWabLg, includeA, includeB, includeC, includeD, includeE, includeF);
+                    return LicenseKeyProvider.BuildFromStoredFingerprint(LicenseKeyProvider.cachedKey, includeA, includeB, includeC, includeD, includeE, includeF);
                 }
                 string text = "";
                 if (includeE)
                 {
-                    // Indexes up to 15 are read from TCEWRy0QW's output across the branches, so
+                    // Indexes up to 15 are read from ComputeHash's output across the branches, so
                     // that output must be at least 16 bytes long.
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.cNV7m8c8no()));
-                    text = array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetSystemSerial()));
+                    text = array[3].ToString(CryptoHelpers.DecryptString(1726));
+                    text = text + array[11].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 else
                 {
-                    text = CryptoHelpers.sTYiUKU92(1734);
+                    text = CryptoHelpers.DecryptString(1734);
                 }
                 if (includeA)
                 {
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.Jlb7j00h2L()));
-                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetProcessorId()));
+                    text += array[3].ToString(CryptoHelpers.DecryptString(1726));
+                    text = text + array[11].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 else
                 {
                     // When a source is excluded, its two bytes come from the text built so far.
                     // Each segment therefore depends on the ones before it, and reordering or
                     // changing any earlier step changes every later segment.
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
-                    text += array[6].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text = text + array[7].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(text));
+                    text += array[6].ToString(CryptoHelpers.DecryptString(1726));
+                    text = text + array[7].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 if (includeB)
                 {
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.RTj71v882F()));
-                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetAdapterAddress()));
+                    text += array[3].ToString(CryptoHelpers.DecryptString(1726));
+                    text = text + array[11].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 else
                 {
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
-                    text += array[15].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text = text + array[7].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(text));
+                    text += array[15].ToString(CryptoHelpers.DecryptString(1726));
+                    text = text + array[7].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 if (includeC)
                 {
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.gFx77ERmLu()));
-                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetBoardSerial()));
+                    text += array[3].ToString(CryptoHelpers.DecryptString(1726));
+                    text = text + array[11].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 else
                 {
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
-                    text += array[2].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text = text + array[14].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(text));
+                    text += array[2].ToString(CryptoHelpers.DecryptString(1726));
+                    text = text + array[14].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 if (includeD)
                 {
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.FqT7iDdQMx()));
-                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text = text + array[11].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetDiskSerial()));
+                    text += array[3].ToString(CryptoHelpers.DecryptString(1726));
+                    text = text + array[11].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 else
                 {
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
-                    text += array[1].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text = text + array[9].ToString(CryptoHelpers.sTYiUKU92(1726)) + CryptoHelpers.sTYiUKU92(60);
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(text));
+                    text += array[1].ToString(CryptoHelpers.DecryptString(1726));
+                    text = text + array[9].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 // The last segment gets no trailing separator, unlike the five before it.
                 if (includeF)
                 {
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(LicenseKeyProvider.cB27Wdcpdy()));
-                    text += array[3].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text += array[11].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetBiosSerial()));
+                    text += array[3].ToString(CryptoHelpers.DecryptString(1726));
+                    text += array[11].ToString(CryptoHelpers.DecryptString(1726));
                 }
                 else
                 {
-                    byte[] array = CryptoHelpers.TCEWRy0QW(Encoding.Unicode.GetBytes(text));
-                    text += array[6].ToString(CryptoHelpers.sTYiUKU92(1726));
-                    text += array[8].ToString(CryptoHelpers.sTYiUKU92(1726));
+                    byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(text));
+                    text += array[6].ToString(CryptoHelpers.DecryptString(1726));
+                    text += array[8].ToString(CryptoHelpers.DecryptString(1726));
                 }
                 result = text;
             }
@@ -131,7 +131,7 @@ namespace Licensing
                 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
                 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
             };
-            SymmetricAlgorithm algorithm = CryptoHelpers.rhnmiCDO9();
+            SymmetricAlgorithm algorithm = CryptoHelpers.CreateSymmetricAlgorithm();
             algorithm.Mode = CipherMode.CBC;
             ICryptoTransform transform = algorithm.CreateEncryptor(key, iv);
             MemoryStream memoryStream = new MemoryStream();
@@ -157,7 +157,7 @@ namespace Licensing
             {
                 LicenseKeyProvider.BuildComputedKey();
             }
-            string text = CryptoHelpers.sTYiUKU92(1764);
+            string text = CryptoHelpers.DecryptString(1764);
             if (updateState && LicenseKeyProvider.KeyPrefix.Length > 0)
             {
                 text = LicenseKeyProvider.KeyPrefix + text;
@@ -169,17 +169,17 @@ namespace Licensing
             text = "";
             for (int i = 0; i < 16; i++)
             {
-                text += array[i].ToString(CryptoHelpers.sTYiUKU92(1726));
+                text += array[i].ToString(CryptoHelpers.DecryptString(1726));
             }
-            text = CryptoHelpers.sTYiUKU92(1848) + text + CryptoHelpers.sTYiUKU92(1854);
+            text = CryptoHelpers.DecryptString(1848) + text + CryptoHelpers.DecryptString(1854);
             // Each Insert shifts later characters right by one, so the offsets already count the
             // separators added before them. They must run in ascending order: after inserting at
             // 9, the next group starts at 10 and the next separator lands at 14, giving
             // four-character groups.
-            text = text.Insert(9, CryptoHelpers.sTYiUKU92(60));
-            text = text.Insert(14, CryptoHelpers.sTYiUKU92(60));
-            text = text.Insert(19, CryptoHelpers.sTYiUKU92(60));
-            text = text.Insert(24, CryptoHelpers.sTYiUKU92(60));
+            text = text.Insert(9, CryptoHelpers.DecryptString(60));
+            text = text.Insert(14, CryptoHelpers.DecryptString(60));
+            text = text.Insert(19, CryptoHelpers.DecryptString(60));
+            text = text.Insert(24, CryptoHelpers.DecryptString(60));
             if (updateState)
             {
                 LicenseKeyProvider.Description = text;
@@ -193,27 +193,27 @@ namespace Licensing
             // A value of at least 29 characters is used as is. Otherwise the sources are tried in
             // order, each only if the previous one throws. If all fail, the base is empty, but the
             // suffix, prefix and formatting still apply, so a key is always produced.
-            if (LicenseKeyProvider.kZj7z1TQqt != null && LicenseKeyProvider.kZj7z1TQqt.Length >= 29)
+            if (LicenseKeyProvider.hardwareId != null && LicenseKeyProvider.hardwareId.Length >= 29)
             {
-                LicenseKeyProvider.ComputedKey = LicenseKeyProvider.kZj7z1TQqt;
+                LicenseKeyProvider.ComputedKey = LicenseKeyProvider.hardwareId;
             }
             else
             {
                 try
                 {
-                    LicenseKeyProvider.ComputedKey = LicenseKeyProvider.gFx77ERmLu();
+                    LicenseKeyProvider.ComputedKey = LicenseKeyProvider.GetBoardSerial();
                 }
                 catch
                 {
                     try
                     {
-                        LicenseKeyProvider.ComputedKey = LicenseKeyProvider.vsq7I3a8gl();
+                        LicenseKeyProvider.ComputedKey = LicenseKeyProvider.GetMachineName();
                     }
                     catch
                     {
                         try
                         {
-                            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.Jlb7j00h2L();
+                            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.GetProcessorId();
                         }
                         catch
                         {
@@ -222,7 +222,7 @@ namespace Licensing
                     }
                 }
             }
-            LicenseKeyProvider.ComputedKey += CryptoHelpers.sTYiUKU92(1860);
+            LicenseKeyProvider.ComputedKey += CryptoHelpers.DecryptString(1860);
             if (LicenseKeyProvider.KeyPrefix.Length > 0)
             {
                 LicenseKeyProvider.ComputedKey = LicenseKeyProvider.KeyPrefix + LicenseKeyProvider.ComputedKey;
@@ -232,13 +232,13 @@ namespace Licensing
             LicenseKeyProvider.ComputedKey = "";
             for (int i = 0; i < 16; i++)
             {
-                LicenseKeyProvider.ComputedKey += array[i].ToString(CryptoHelpers.sTYiUKU92(1726));
+                LicenseKeyProvider.ComputedKey += array[i].ToString(CryptoHelpers.DecryptString(1726));
             }
-            LicenseKeyProvider.ComputedKey = CryptoHelpers.sTYiUKU92(1848) + LicenseKeyProvider.ComputedKey + CryptoHelpers.sTYiUKU92(1854);
-            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(9, CryptoHelpers.sTYiUKU92(60));
-            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(14, CryptoHelpers.sTYiUKU92(60));
-            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(19, CryptoHelpers.sTYiUKU92(60));
-            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(24, CryptoHelpers.sTYiUKU92(60));
+            LicenseKeyProvider.ComputedKey = CryptoHelpers.DecryptString(1848) + LicenseKeyProvider.ComputedKey + CryptoHelpers.DecryptString(1854);
+            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(9, CryptoHelpers.DecryptString(60));
+            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(14, CryptoHelpers.DecryptString(60));
+            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(19, CryptoHelpers.DecryptString(60));
+            LicenseKeyProvider.ComputedKey = LicenseKeyProvider.ComputedKey.Insert(24, CryptoHelpers.DecryptString(60));
             return LicenseKeyProvider.ComputedKey;
         }
 
@@ -250,7 +250,7 @@ namespace Licensing
             uint result;
             try
             {
-                uint num = LicenseKeyProvider.utP7qUPQNN(source, path, name);
+                uint num = LicenseKeyProvider.WriteNativeFile(source, path, name);
                 result = num;
             }
             catch
@@ -290,7 +290,7 @@ namespace Licensing
 
         internal static bool VerifySignature(LicenseKeyProvider.KeyPackage keyPackage, byte[] data, byte[] signature)
         {
-            return keyPackage.jUQbw6ASlN(data, signature);
+            return keyPackage.VerifyData(data, signature);
         }
 
         internal static byte[] ReadFileBytes(string path)
@@ -327,16 +327,16 @@ namespace Licensing
 
         private static string ReadNativeFile(string basePath, string suffix)
         {
-            uint handle = LicenseKeyProvider.FmcjxjfB28(basePath + CryptoHelpers.sTYiUKU92(1944) + suffix, LicenseKeyProvider.ngl7Eae2U2, 1u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
+            uint handle = LicenseKeyProvider.CreateFile(basePath + CryptoHelpers.DecryptString(1944) + suffix, LicenseKeyProvider.BitFlag31, 1u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
             // A handle equal to uint.MaxValue is treated as failure, and the base path is thrown
             // as the exception message.
             if (handle != uint.MaxValue)
             {
-                uint size = LicenseKeyProvider.vXMj3yrinx(handle, IntPtr.Zero);
+                uint size = LicenseKeyProvider.GetFileSize(handle, IntPtr.Zero);
                 byte[] buffer = new byte[(long)size];
                 uint bytesRead = 0u;
-                LicenseKeyProvider.jlTjAw7am4(handle, buffer, size, ref bytesRead, IntPtr.Zero);
-                LicenseKeyProvider.k36jCvv8up(handle);
+                LicenseKeyProvider.ReadFile(handle, buffer, size, ref bytesRead, IntPtr.Zero);
+                LicenseKeyProvider.CloseHandle(handle);
                 // The whole buffer, sized from the reported length, is decoded as ASCII, so any
                 // byte above 0x7F becomes '?'.
                 return Encoding.ASCII.GetString(buffer, 0, buffer.Length);

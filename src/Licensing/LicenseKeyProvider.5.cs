@@ -13,7 +13,46 @@ namespace Licensing
     {
         internal partial class KeyNames
         {
-            internal static string ConfigValue01;
+            internal static string PrimaryRegistryPath;
+            internal static string ConfigValue02;
+            internal static string ConfigValue03;
+            internal static string ConfigValue04;
+            internal static string ConfigValue05;
+            internal static string ConfigValue06;
+            internal static string ConfigValue07;
+            internal static string ConfigValue08;
+            internal static string ConfigValue09;
+            internal static string ConfigValue10;
+            internal static string ConfigValue11;
+            internal static string ConfigValue12;
+            internal static string ConfigValue13;
+            internal static string ProductName;
+            internal static string ConfigValue15;
+            internal static string ConfigValue16;
+            internal static string ConfigValue17;
+            internal static string ConfigValue18;
+            internal static string ConfigValue19;
+            internal static string ConfigValue20;
+            internal static string ConfigValue21;
+            internal static string ConfigValue22;
+            internal static string ConfigValue23;
+            internal static string ConfigValue24;
+            internal static string ConfigValue25;
+            internal static string ConfigValue26;
+            internal static string MajorVersionKey;
+            internal static string MinorVersionKey;
+            internal static string LicenseCountKey;
+            internal static string TrialDaysKey;
+            internal static string SerialNumberKey;
+            internal static string IssueDateKey;
+            internal static string ExpiryDateKey;
+            internal static string OwnerKey;
+            internal static string LastCheckDateKey;
+            internal static string IsActivatedKey;
+            internal static string EmailKey;
+            internal static string CompanyKey;
+            internal static string ConfigValue35;
+            internal static string ConfigValue36;
 
             /// <summary>
             /// Runs once before any KeyNames field is first read. The record keys set here are
@@ -22,46 +61,46 @@ namespace Licensing
             /// </summary>
             static KeyNames()
             {
-                ConfigValue01 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3070);
-                ConfigValue02 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3116);
-                ConfigValue03 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3132);
-                ConfigValue04 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3182);
-                ConfigValue05 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3222);
-                ConfigValue06 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3260);
-                ConfigValue07 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3292);
-                ConfigValue08 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3330);
-                ConfigValue09 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3372);
-                ConfigValue10 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3414);
-                ConfigValue11 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3452);
-                ConfigValue12 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3490);
-                ConfigValue13 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3536);
-                ProductName = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3570);
-                ConfigValue15 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3632);
-                ConfigValue16 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3664);
-                ConfigValue17 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3690);
-                ConfigValue18 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3720);
-                ConfigValue19 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3744);
-                ConfigValue20 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3782);
-                ConfigValue21 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3814);
-                ConfigValue22 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3856);
-                BNgFOUF2kF = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3892);
-                ConfigValue24 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3930);
-                ConfigValue25 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(3964);
-                ConfigValue26 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4000);
-                MajorVersionKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4028);
-                MinorVersionKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4034);
-                LicenseCountKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4040);
-                TrialDaysKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4046);
-                SerialNumberKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4052);
-                IssueDateKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4058);
-                ExpiryDateKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4064);
-                OwnerKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4070);
-                LastCheckDateKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4076);
-                IsActivatedKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4082);
-                EmailKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4088);
-                CompanyKey = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4094);
-                ConfigValue35 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4100);
-                ConfigValue36 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4108);
+                PrimaryRegistryPath = ProtectionRuntime.CryptoHelpers.DecryptString(3070);
+                ConfigValue02 = ProtectionRuntime.CryptoHelpers.DecryptString(3116);
+                ConfigValue03 = ProtectionRuntime.CryptoHelpers.DecryptString(3132);
+                ConfigValue04 = ProtectionRuntime.CryptoHelpers.DecryptString(3182);
+                ConfigValue05 = ProtectionRuntime.CryptoHelpers.DecryptString(3222);
+                ConfigValue06 = ProtectionRuntime.CryptoHelpers.DecryptString(3260);
+                ConfigValue07 = ProtectionRuntime.CryptoHelpers.DecryptString(3292);
+                ConfigValue08 = ProtectionRuntime.CryptoHelpers.DecryptString(3330);
+                ConfigValue09 = ProtectionRuntime.CryptoHelpers.DecryptString(3372);
+                ConfigValue10 = ProtectionRuntime.CryptoHelpers.DecryptString(3414);
+                ConfigValue11 = ProtectionRuntime.CryptoHelpers.DecryptString(3452);
+                ConfigValue12 = ProtectionRuntime.CryptoHelpers.DecryptString(3490);
+                ConfigValue13 = ProtectionRuntime.CryptoHelpers.DecryptString(3536);
+                ProductName = ProtectionRuntime.CryptoHelpers.DecryptString(3570);
+                ConfigValue15 = ProtectionRuntime.CryptoHelpers.DecryptString(3632);
+                ConfigValue16 = ProtectionRuntime.CryptoHelpers.DecryptString(3664);
+                ConfigValue17 = ProtectionRuntime.CryptoHelpers.DecryptString(3690);
+                ConfigValue18 = ProtectionRuntime.CryptoHelpers.DecryptString(3720);
+                ConfigValue19 = ProtectionRuntime.CryptoHelpers.DecryptString(3744);
+                ConfigValue20 = ProtectionRuntime.CryptoHelpers.DecryptString(3782);
+                ConfigValue21 = ProtectionRuntime.CryptoHelpers.DecryptString(3814);
+                ConfigValue22 = ProtectionRuntime.CryptoHelpers.DecryptString(3856);
+                ConfigValue23 = ProtectionRuntime.CryptoHelpers.DecryptString(3892);
+                ConfigValue24 = ProtectionRuntime.CryptoHelpers.DecryptString(3930);
+                ConfigValue25 = ProtectionRuntime.CryptoHelpers.DecryptString(3964);
+                ConfigValue26 = ProtectionRuntime.CryptoHelpers.DecryptString(4000);
+                MajorVersionKey = ProtectionRuntime.CryptoHelpers.DecryptString(4028);
+                MinorVersionKey = ProtectionRuntime.CryptoHelpers.DecryptString(4034);
+                LicenseCountKey = ProtectionRuntime.CryptoHelpers.DecryptString(4040);
+                TrialDaysKey = ProtectionRuntime.CryptoHelpers.DecryptString(4046);
+                SerialNumberKey = ProtectionRuntime.CryptoHelpers.DecryptString(4052);
+                IssueDateKey = ProtectionRuntime.CryptoHelpers.DecryptString(4058);
+                ExpiryDateKey = ProtectionRuntime.CryptoHelpers.DecryptString(4064);
+                OwnerKey = ProtectionRuntime.CryptoHelpers.DecryptString(4070);
+                LastCheckDateKey = ProtectionRuntime.CryptoHelpers.DecryptString(4076);
+                IsActivatedKey = ProtectionRuntime.CryptoHelpers.DecryptString(4082);
+                EmailKey = ProtectionRuntime.CryptoHelpers.DecryptString(4088);
+                CompanyKey = ProtectionRuntime.CryptoHelpers.DecryptString(4094);
+                ConfigValue35 = ProtectionRuntime.CryptoHelpers.DecryptString(4100);
+                ConfigValue36 = ProtectionRuntime.CryptoHelpers.DecryptString(4108);
             }
         }
 
@@ -92,7 +131,7 @@ namespace Licensing
                 // Decoding and decryption run outside the try below, so bad Base64, a wrong key or
                 // IV, or bad padding throws to the caller instead of returning false.
                 byte[] p = Convert.FromBase64String(e);
-                SymmetricAlgorithm q = ProtectionRuntime.CryptoHelpers.rhnmiCDO9();
+                SymmetricAlgorithm q = ProtectionRuntime.CryptoHelpers.CreateSymmetricAlgorithm();
                 q.Mode = CipherMode.CBC;
                 ICryptoTransform r = q.CreateDecryptor(n, o);
                 MemoryStream s = new MemoryStream();
@@ -174,7 +213,7 @@ namespace Licensing
             {
                 // Only an exact match with the same token AppendValue writes for true gives true.
                 // Any other text, including empty, reads as false.
-                if (e == ProtectionRuntime.CryptoHelpers.sTYiUKU92(290))
+                if (e == ProtectionRuntime.CryptoHelpers.DecryptString(290))
                     return true;
                 else
                     return false;
@@ -256,7 +295,7 @@ namespace Licensing
                 // reads the same text back.
                 byte[] o = Encoding.Unicode.GetBytes(serializeBuffer);
 
-                SymmetricAlgorithm p = ProtectionRuntime.CryptoHelpers.rhnmiCDO9();
+                SymmetricAlgorithm p = ProtectionRuntime.CryptoHelpers.CreateSymmetricAlgorithm();
                 p.Mode = CipherMode.CBC;
                 ICryptoTransform q = p.CreateEncryptor(e, n);
                 MemoryStream r = new MemoryStream();
@@ -280,22 +319,22 @@ namespace Licensing
                 // DecryptLicense splits on '|', so this separator must be that character. An
                 // Owner, Email or Company value containing it would shift every later pair.
                 if (serializeBuffer.Length > 0)
-                    serializeBuffer += ProtectionRuntime.CryptoHelpers.sTYiUKU92(4114);
+                    serializeBuffer += ProtectionRuntime.CryptoHelpers.DecryptString(4114);
 
                 serializeBuffer += e;
             }
 
             internal void AppendValue(object e)
             {
-                serializeBuffer += ProtectionRuntime.CryptoHelpers.sTYiUKU92(4114);
+                serializeBuffer += ProtectionRuntime.CryptoHelpers.DecryptString(4114);
 
                 if (e is int)
                     serializeBuffer += ((int)e).ToString();
 
                 else if (e is DateTime)
-                    serializeBuffer += ((DateTime)e).Year.ToString(ProtectionRuntime.CryptoHelpers.sTYiUKU92(4120))
-                                  + ((DateTime)e).Month.ToString(ProtectionRuntime.CryptoHelpers.sTYiUKU92(4128))
-                                  + ((DateTime)e).Day.ToString(ProtectionRuntime.CryptoHelpers.sTYiUKU92(4128));
+                    serializeBuffer += ((DateTime)e).Year.ToString(ProtectionRuntime.CryptoHelpers.DecryptString(4120))
+                                  + ((DateTime)e).Month.ToString(ProtectionRuntime.CryptoHelpers.DecryptString(4128))
+                                  + ((DateTime)e).Day.ToString(ProtectionRuntime.CryptoHelpers.DecryptString(4128));
 
                 else if (e is ulong)
                     serializeBuffer += ((ulong)e).ToString();
@@ -306,13 +345,13 @@ namespace Licensing
                 else if (e is bool)
                 {
                     if ((bool)e == true)
-                        serializeBuffer += ProtectionRuntime.CryptoHelpers.sTYiUKU92(290);
+                        serializeBuffer += ProtectionRuntime.CryptoHelpers.DecryptString(290);
                     else
-                        serializeBuffer += ProtectionRuntime.CryptoHelpers.sTYiUKU92(4136);
+                        serializeBuffer += ProtectionRuntime.CryptoHelpers.DecryptString(4136);
                 }
 
                 else
-                    throw new Exception(ProtectionRuntime.CryptoHelpers.sTYiUKU92(4142));
+                    throw new Exception(ProtectionRuntime.CryptoHelpers.DecryptString(4142));
             }
         }
 
@@ -328,7 +367,7 @@ namespace Licensing
             internal bool FeatureFlag30 = true;
             internal string ServerUrl = "";
             internal bool FeatureFlag32 = true;
-            internal string BaseAddress = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4178);
+            internal string BaseAddress = ProtectionRuntime.CryptoHelpers.DecryptString(4178);
             internal int GracePeriodDays = 28;
             internal string ProductKey = KeyNames.ProductName;
             internal int WarningDays = 5;
@@ -356,21 +395,25 @@ namespace Licensing
             internal bool FeatureFlag53 = true;
             internal bool FeatureFlag54 = true;
             internal bool FeatureFlag55 = true;
-            internal string MessageText01 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4196);
-            internal string MessageText02 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4508);
-            internal string MessageText03 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(4730);
-            internal string MessageText04 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(5158);
-            internal string MessageText05 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(5428);
-            internal string MessageText06 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(5602);
-            internal string MessageText07 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(5936);
-            internal string MessageText08 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(5990);
-            internal string MessageText09 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(6152);
-            internal string MessageText10 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(6344);
-            internal string MessageText11 = ProtectionRuntime.CryptoHelpers.sTYiUKU92(6530);
+            internal string MessageText01 = ProtectionRuntime.CryptoHelpers.DecryptString(4196);
+            internal string MessageText02 = ProtectionRuntime.CryptoHelpers.DecryptString(4508);
+            internal string MessageText03 = ProtectionRuntime.CryptoHelpers.DecryptString(4730);
+            internal string MessageText04 = ProtectionRuntime.CryptoHelpers.DecryptString(5158);
+            internal string MessageText05 = ProtectionRuntime.CryptoHelpers.DecryptString(5428);
+            internal string MessageText06 = ProtectionRuntime.CryptoHelpers.DecryptString(5602);
+            internal string MessageText07 = ProtectionRuntime.CryptoHelpers.DecryptString(5936);
+            internal string MessageText08 = ProtectionRuntime.CryptoHelpers.DecryptString(5990);
+            internal string MessageText09 = ProtectionRuntime.CryptoHelpers.DecryptString(6152);
+            internal string MessageText10 = ProtectionRuntime.CryptoHelpers.DecryptString(6344);
+            internal string MessageText11 = ProtectionRuntime.CryptoHelpers.DecryptString(6530);
             internal bool FeatureFlag56 = true;
             internal int PasswordLength = 90;
             internal string ActivationNote = "";
-            internal string SupportUrl = ProtectionRuntime.CryptoHelpers.sTYiUKU92(6640);
+            internal string SupportUrl = ProtectionRuntime.CryptoHelpers.DecryptString(6640);
+            /// <summary>
+            /// How many key segments may differ from the machine's fingerprint.
+            /// </summary>
+            internal int AllowedMismatches;
             internal bool FeatureFlag01;
             internal bool FeatureFlag02;
             internal bool FeatureFlag03;
@@ -420,7 +463,7 @@ namespace Licensing
 
                     o.Close();
 
-                    if (LicenseKeyProvider.VerifySignature(LicenseKeyProvider.CreateVerifier(ProtectionRuntime.CryptoHelpers.sTYiUKU92(654), 2048), q, p))
+                    if (LicenseKeyProvider.VerifySignature(LicenseKeyProvider.CreateVerifier(ProtectionRuntime.CryptoHelpers.DecryptString(654), 2048), q, p))
                         return true;
                     else
                         return false;

@@ -40,20 +40,20 @@ namespace Licensing
 							binaryReader.Close();
 							cachedKeyPackage = new KeyPackage(1024);
 							int offset = 0;
-							// Chunks are read in this fixed order, and ReadChunk advances offset
+							// Chunks are read in this fixed order, and ReadPrefixedBytes advances offset
 							// past each one.
-							cachedKeyPackage.Modulus = new KeyMaterial(ReadChunk(ref offset, buffer));
-							cachedKeyPackage.Exponent = new KeyMaterial(ReadChunk(ref offset, buffer));
+							cachedKeyPackage.Modulus = new KeyMaterial(ReadPrefixedBytes(ref offset, buffer));
+							cachedKeyPackage.Exponent = new KeyMaterial(ReadPrefixedBytes(ref offset, buffer));
 							// Private parts follow only when bytes remain after the modulus and
 							// exponent; a public-only package stops here.
 							if (offset < buffer.Length - 1)
 							{
-								cachedKeyPackage.P = new KeyMaterial(ReadChunk(ref offset, buffer));
-								cachedKeyPackage.Q = new KeyMaterial(ReadChunk(ref offset, buffer));
-								cachedKeyPackage.DP = new KeyMaterial(ReadChunk(ref offset, buffer));
-								cachedKeyPackage.DQ = new KeyMaterial(ReadChunk(ref offset, buffer));
-								cachedKeyPackage.InverseQ = new KeyMaterial(ReadChunk(ref offset, buffer));
-								cachedKeyPackage.D = new KeyMaterial(ReadChunk(ref offset, buffer));
+								cachedKeyPackage.P = new KeyMaterial(ReadPrefixedBytes(ref offset, buffer));
+								cachedKeyPackage.Q = new KeyMaterial(ReadPrefixedBytes(ref offset, buffer));
+								cachedKeyPackage.DP = new KeyMaterial(ReadPrefixedBytes(ref offset, buffer));
+								cachedKeyPackage.DQ = new KeyMaterial(ReadPrefixedBytes(ref offset, buffer));
+								cachedKeyPackage.InverseQ = new KeyMaterial(ReadPrefixedBytes(ref offset, buffer));
+								cachedKeyPackage.D = new KeyMaterial(ReadPrefixedBytes(ref offset, buffer));
 							}
 						}
 					}
@@ -70,7 +70,7 @@ namespace Licensing
 					// 100-byte blob with a 64-byte signature leaves 32 data bytes.
 					byte[] bytes = binaryReader2.ReadBytes((int)(input.Length - 4 - array2.Length));
 					binaryReader2.Close();
-					return VerifySignature(cachedKeyPackage, bytes, array2);
+					return LicenseKeyProvider.VerifySignature(cachedKeyPackage, bytes, array2);
 				}
 				catch
 				{

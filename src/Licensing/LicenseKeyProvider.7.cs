@@ -8,6 +8,10 @@ namespace Licensing
 	{
 		internal partial class IntegrityCheckEventArgs : AsyncCompletedEventArgs
 		{
+			internal IntegrityCheckEventArgs(Exception error, bool cancelled, object userState) : base(error, cancelled, userState)
+			{
+			}
+
 			static IntegrityCheckEventArgs()
 			{
 				// Compares a salted hash of the public key token of the assembly that holds the

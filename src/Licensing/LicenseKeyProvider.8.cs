@@ -47,12 +47,12 @@ namespace Licensing
 					Monitor.Enter(obj = LicenseKeyProvider.SyncRoot, ref flag);
 					// The stored timestamp only ever moves forward. If the clock is set back, the
 					// later saved value stays and is still compared with NextCheckDate below.
-					if (DateTime.Compare(DateTime.Now, this.state.LSSwevoBpH) >= 0)
+					if (DateTime.Compare(DateTime.Now, this.state.LastCheckDate) >= 0)
 					{
-						this.state.LSSwevoBpH = DateTime.Now;
+						this.state.LastCheckDate = DateTime.Now;
 						LicenseKeyProvider.SaveLicense(ref this.state, this.targetType, true, null);
 					}
-					if (this.state.LSSwevoBpH >= this.settings.NextCheckDate)
+					if (this.state.LastCheckDate >= this.settings.NextCheckDate)
 					{
 						// Each checker instance raises the shared counter at most once, however
 						// often its timer fires after the limit is passed.
@@ -73,28 +73,28 @@ namespace Licensing
 							{
 								if (this.settings != null && this.settings.FeatureFlag10)
 								{
-									AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().E8Mm0qCcPX(LicenseResults.LicenseState.dqBgAEL1fos);
+									AppDomainHooks.LicenseCoordinator.Current().SetState(LicenseResults.LicenseState.RunLimitExceeded);
 								}
 								else
 								{
-									AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().E8Mm0qCcPX(LicenseResults.LicenseState.QFcJ46xGW);
+									AppDomainHooks.LicenseCoordinator.Current().SetState(LicenseResults.LicenseState.Expired);
 								}
 								// The stored licence is cleared only from the location the
 								// coordinator reports. Any other location is left untouched.
-								if (AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().sfbmLgLmv6() == Storage.StorageLocation.HDD)
+								if (AppDomainHooks.LicenseCoordinator.Current().GetStorageLocation() == Storage.StorageLocation.HDD)
 								{
-									AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().vaimKhw9C0(AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().H8cmpnpxZ1());
+									AppDomainHooks.LicenseCoordinator.Current().SaveStateToDisk(AppDomainHooks.LicenseCoordinator.Current().GetState());
 								}
-								if (AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().sfbmLgLmv6() == Storage.StorageLocation.ExternalAssembly)
+								if (AppDomainHooks.LicenseCoordinator.Current().GetStorageLocation() == Storage.StorageLocation.ExternalAssembly)
 								{
-									AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().okTmV7mIcE(AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().H8cmpnpxZ1());
+									AppDomainHooks.LicenseCoordinator.Current().SaveStateToAssembly(AppDomainHooks.LicenseCoordinator.Current().GetState());
 								}
 								// Disposing stops further ticks from being scheduled once the
 								// limit has been acted on.
 								this.ExpiryTimer.Dispose();
 								if (this.settings.FeatureFlag47)
 								{
-									string text = this.settings.and1ShoLAH;
+									string text = this.settings.MessageText02;
 									text = text.Replace(LicenseKeyProvider.KeyNames.ConfigValue19, this.settings.NextCheckDate.ToString());
 									text = text.Replace(LicenseKeyProvider.KeyNames.ConfigValue20, DateTime.Now.ToString());
 									if (this.settings.FeatureFlag44)
@@ -221,7 +221,7 @@ namespace Licensing
 						// from midnight and not from the time of this tick.
 						DateTime expiryDate = new DateTime(now.Year, DateTime.Now.Month, DateTime.Now.Day);
 						this.state.ExpiryDate = expiryDate;
-						AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().WNQmTadZCI(this.state.LicenseCount);
+						AppDomainHooks.LicenseCoordinator.Current().SetDaysUsed(this.state.LicenseCount);
 						LicenseKeyProvider.SaveLicense(ref this.state, this.targetType, true, null);
 					}
 					if (this.state.LicenseCount > this.settings.MaxDevices)
@@ -237,19 +237,19 @@ namespace Licensing
 							{
 								if (this.settings != null && this.settings.FeatureFlag10)
 								{
-									AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().E8Mm0qCcPX(LicenseResults.LicenseState.dqBgAEL1fos);
+									AppDomainHooks.LicenseCoordinator.Current().SetState(LicenseResults.LicenseState.RunLimitExceeded);
 								}
 								else
 								{
-									AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().E8Mm0qCcPX(LicenseResults.LicenseState.QFcJ46xGW);
+									AppDomainHooks.LicenseCoordinator.Current().SetState(LicenseResults.LicenseState.Expired);
 								}
-								if (AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().sfbmLgLmv6() == Storage.StorageLocation.HDD)
+								if (AppDomainHooks.LicenseCoordinator.Current().GetStorageLocation() == Storage.StorageLocation.HDD)
 								{
-									AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().vaimKhw9C0(AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().H8cmpnpxZ1());
+									AppDomainHooks.LicenseCoordinator.Current().SaveStateToDisk(AppDomainHooks.LicenseCoordinator.Current().GetState());
 								}
-								if (AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().sfbmLgLmv6() == Storage.StorageLocation.ExternalAssembly)
+								if (AppDomainHooks.LicenseCoordinator.Current().GetStorageLocation() == Storage.StorageLocation.ExternalAssembly)
 								{
-									AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().okTmV7mIcE(AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().H8cmpnpxZ1());
+									AppDomainHooks.LicenseCoordinator.Current().SaveStateToAssembly(AppDomainHooks.LicenseCoordinator.Current().GetState());
 								}
 								this.DayCheckTimer.Dispose();
 								if (this.settings.FeatureFlag46)
@@ -362,7 +362,7 @@ namespace Licensing
 					// Every call counts one run and saves it before the limit is checked. The
 					// limit therefore applies from the run that reaches RequestTimeout.
 					this.state.MinorVersion++;
-					AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().dXkW2B9ZjR(this.state.MinorVersion);
+					AppDomainHooks.LicenseCoordinator.Current().SetRunsUsed(this.state.MinorVersion);
 					LicenseKeyProvider.SaveLicense(ref this.state, this.targetType, true, null);
 					if (this.state.MinorVersion >= this.settings.RequestTimeout)
 					{
@@ -375,19 +375,19 @@ namespace Licensing
 						{
 							if (this.settings != null && this.settings.FeatureFlag10)
 							{
-								AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().E8Mm0qCcPX(LicenseResults.LicenseState.dqBgAEL1fos);
+								AppDomainHooks.LicenseCoordinator.Current().SetState(LicenseResults.LicenseState.RunLimitExceeded);
 							}
 							else
 							{
-								AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().E8Mm0qCcPX(LicenseResults.LicenseState.QFcJ46xGW);
+								AppDomainHooks.LicenseCoordinator.Current().SetState(LicenseResults.LicenseState.Expired);
 							}
-							if (AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().sfbmLgLmv6() == Storage.StorageLocation.HDD)
+							if (AppDomainHooks.LicenseCoordinator.Current().GetStorageLocation() == Storage.StorageLocation.HDD)
 							{
-								AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().vaimKhw9C0(AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().H8cmpnpxZ1());
+								AppDomainHooks.LicenseCoordinator.Current().SaveStateToDisk(AppDomainHooks.LicenseCoordinator.Current().GetState());
 							}
-							if (AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().sfbmLgLmv6() == Storage.StorageLocation.ExternalAssembly)
+							if (AppDomainHooks.LicenseCoordinator.Current().GetStorageLocation() == Storage.StorageLocation.ExternalAssembly)
 							{
-								AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().okTmV7mIcE(AppDomainHooks.LicenseCoordinator.NOSIyyEsUQ().H8cmpnpxZ1());
+								AppDomainHooks.LicenseCoordinator.Current().SaveStateToAssembly(AppDomainHooks.LicenseCoordinator.Current().GetState());
 							}
 							this.RunCheckTimer.Dispose();
 							if (this.settings.FeatureFlag52)

@@ -41,6 +41,7 @@ internal partial class LicenseKeyProvider : LicenseProvider
 	private uint rngStateC;
 	private uint rngStateD;
 	private uint rngStateE;
+	private uint bitMask = 1;
 	internal static byte[] LicenseKeyBlob;
 	internal static byte[] SecondaryKeyBlob;
 	internal static string KeyPrefix;
@@ -53,6 +54,8 @@ internal partial class LicenseKeyProvider : LicenseProvider
 	private static string licenseUrl;
 	private static string cachedKey;
 	private static string cachedFallbackKey;
+	private static string hardwareId;
+	private static string defaultOwner;
 	private static bool useCache;
 	private static bool isValidated;
 	private static object valueLock;
@@ -111,13 +114,13 @@ internal partial class LicenseKeyProvider : LicenseProvider
 		// The static constructor hashes the public key token of this assembly with a fixed salt
 		// and compares the result to a stored value, so re-signing the assembly with a different
 		// key changes the token and fails the check.
-		if (ProtectionRuntime.CryptoHelpers.HashString(Convert.ToBase64String(Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554443)).Assembly.GetName().GetPublicKeyToken()), "cLoYctOG2") != "9LdsFxJ1oK2n8vjMnC/SLHAm5/ZZGEp8TIxQA//oefc=")
+		if (ProtectionRuntime.CryptoHelpers.HashWithSalt(Convert.ToBase64String(Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554443)).Assembly.GetName().GetPublicKeyToken()), "cLoYctOG2") != "9LdsFxJ1oK2n8vjMnC/SLHAm5/ZZGEp8TIxQA//oefc=")
 		{
 			// On a mismatch this loop never exits, so the type initializer never completes and no
 			// static field below is ever assigned.
 			while (true)
 			{
-				ProtectionRuntime.CryptoHelpers.OnTamperDetected();
+				ProtectionRuntime.CryptoHelpers.FailIntegrity();
 			}
 		}
 		// All static state is set up only after the signature check passes; code that runs before
@@ -198,14 +201,14 @@ internal partial class LicenseKeyProvider : LicenseProvider
 		// that is still running.
 		lock (LicenseKeyProvider.SyncRoot)
 		{
-			LicenseServices.LicenseCoordinator.OnLicenseChecked();
+			AppDomainHooks.LicenseCoordinator.OnLicenseChecked();
 		}
 	}
 	public override License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
 	{
 		// The coordinator is marked as requested before the reentrancy check, so even a nested
 		// call counts as a request.
-		LicenseServices.LicenseCoordinator.LicenseRequested = true;
+		AppDomainHooks.LicenseCoordinator.LicenseRequested = true;
 		// Reentrancy guard: a request made while validation is already in progress gets a pending
 		// license with empty text instead of validating recursively.
 		if (LicenseKeyProvider.isLicensing)
@@ -244,7 +247,7 @@ internal partial class LicenseKeyProvider : LicenseProvider
 		// triggered from that notification validates normally instead of getting a pending
 		// license.
 		LicenseKeyProvider.isLicensing = false;
-		LicenseServices.LicenseCoordinator.OnLicenseChecked();
+		AppDomainHooks.LicenseCoordinator.OnLicenseChecked();
 		return result;
 	}
 	internal static void EnsureInitialized()
@@ -259,7 +262,7 @@ internal partial class LicenseKeyProvider : LicenseProvider
 				// Initialization validates with no license context against the type resolved by
 				// the same handle as the signature check, passing true as the instance.
 				new LicenseKeyProvider().ValidateLicense(null, Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554443)), true, true, false, false, false, "", "", null, false, false, false);
-				LicenseServices.LicenseCoordinator.OnLicenseChecked();
+				AppDomainHooks.LicenseCoordinator.OnLicenseChecked();
 			}
 		}
 	}
@@ -270,19 +273,19 @@ internal partial class LicenseKeyProvider : LicenseProvider
 		string str = LicenseKeyProvider.GetLicenseDirectory(LicenseManager.CurrentContext);
 		// Format arguments: {0} is the license directory, {1} is the assembly name, a fixed
 		// separator and the caller's suffix.
-		return string.Format(ProtectionRuntime.CryptoHelpers.GetString(0), str, Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.GetString(26) + s1);
+		return string.Format(ProtectionRuntime.CryptoHelpers.DecryptString(0), str, Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.DecryptString(26) + s1);
 	}
 	internal static string GetLicenseWarningMessage(string s1)
 	{
 		string str = LicenseKeyProvider.GetLicenseDirectory(LicenseManager.CurrentContext);
 		// Same layout as the error message but with a different format string.
-		return string.Format(ProtectionRuntime.CryptoHelpers.GetString(32), str, Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.GetString(26) + s1);
+		return string.Format(ProtectionRuntime.CryptoHelpers.DecryptString(32), str, Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.DecryptString(26) + s1);
 	}
 	internal static string GetTempLicenseMessage(string s1)
 	{
 		// Like the error message, but {0} is the user's temp folder instead of the license
 		// directory.
-		return string.Format(ProtectionRuntime.CryptoHelpers.GetString(0), System.IO.Path.GetTempPath(), Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.GetString(26) + s1);
+		return string.Format(ProtectionRuntime.CryptoHelpers.DecryptString(0), System.IO.Path.GetTempPath(), Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.DecryptString(26) + s1);
 	}
 }
 }

@@ -20,7 +20,7 @@ namespace sslcore
         {
             // Six flags select which traits feed the identifier; changing any changes the
             // resulting ID.
-            return CoreIdGenerator.Generate(true, true, false, true, true, false);
+            return Licensing.LicenseKeyProvider.BuildFingerprint(true, true, false, true, true, false, true);
         }
 
     }

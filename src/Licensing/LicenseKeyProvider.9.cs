@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Management;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using ProtectionRuntime;
+
+namespace Licensing
+{
+	internal partial class LicenseKeyProvider : LicenseProvider
+	{
+		// Machine traits. Each throws when its trait cannot be read, so BuildComputedKey can fall
+		// back to the next source.
+
+		internal static string GetProcessorId()
+		{
+			return ReadManagementValues("Win32_Processor", "ProcessorId")[0];
+		}
+
+		internal static string GetAdapterAddress()
+		{
+			return GetAdapterAddresses()[0];
+		}
+
+		internal static string GetBoardSerial()
+		{
+			return ReadManagementValues("Win32_BaseBoard", "SerialNumber")[0];
+		}
+
+		internal static string GetDiskSerial()
+		{
+			return ReadManagementValues("Win32_DiskDrive", "SerialNumber")[0];
+		}
+
+		internal static string GetSystemSerial()
+		{
+			return ReadManagementValues("Win32_OperatingSystem", "SerialNumber")[0];
+		}
+
+		internal static string GetBiosSerial()
+		{
+			return ReadManagementValues("Win32_BIOS", "SerialNumber")[0];
+		}
+
+		internal static string GetMachineName()
+		{
+			return Environment.MachineName;
+		}
+
+		/// <summary>
+		/// The values of one property over every instance of a WMI class; instances without a
+		/// value are left out.
+		/// </summary>
+		private static List<string> ReadManagementValues(string className, string propertyName)
+		{
+			List<string> values = new List<string>();
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT " + propertyName + " FROM " + className))
+			{
+				foreach (ManagementBaseObject item in searcher.Get())
+				{
+					if (item[propertyName] != null)
+					{
+						values.Add(item[propertyName].ToString());
+					}
+				}
+			}
+			return values;
+		}
+
+		/// <summary>
+		/// The address of every network adapter, in the order GetAdaptersInfo lists them.
+		/// </summary>
+		private static List<string> GetAdapterAddresses()
+		{
+			long size = 0;
+			GetAdaptersInfo(IntPtr.Zero, ref size);
+			IntPtr buffer = Marshal.AllocHGlobal((int)size);
+			try
+			{
+				if (GetAdaptersInfo(buffer, ref size) != 0)
+				{
+					throw new InvalidOperationException();
+				}
+				List<string> addresses = new List<string>();
+				for (IntPtr entry = buffer; entry != IntPtr.Zero; )
+				{
+					NativeEntry adapter = (NativeEntry)Marshal.PtrToStructure(entry, typeof(NativeEntry));
+					addresses.Add(BitConverter.ToString(adapter.Reserved, 0, (int)adapter.Flags));
+					entry = adapter.Handle;
+				}
+				return addresses;
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(buffer);
+			}
+		}
+
+		/// <summary>
+		/// The segment that BuildFingerprint takes from an included trait's digest: bytes 3 and 11.
+		/// </summary>
+		private static string TraitSegment(byte[] digest)
+		{
+			return digest[3].ToString(CryptoHelpers.DecryptString(1726)) + digest[11].ToString(CryptoHelpers.DecryptString(1726));
+		}
+
+		private static bool IsAcceptedSegment(string segment, Func<List<string>> readTraits)
+		{
+			try
+			{
+				return readTraits().Exists(trait => TraitSegment(CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(trait))) == segment);
+			}
+			catch
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// True when the segment matches the address of any network adapter, not only the first.
+		/// </summary>
+		internal static bool IsAcceptedThirdSegment(string segment)
+		{
+			return IsAcceptedSegment(segment, GetAdapterAddresses);
+		}
+
+		/// <summary>
+		/// True when the segment matches the serial of any disk drive, not only the first.
+		/// </summary>
+		internal static bool IsAcceptedFifthSegment(string segment)
+		{
+			return IsAcceptedSegment(segment, () => ReadManagementValues("Win32_DiskDrive", "SerialNumber"));
+		}
+
+		/// <summary>
+		/// The fingerprint that BuildFingerprint gives for these flags on the machine that produced
+		/// stored, a fingerprint built with all six sources. Included segments are copied from
+		/// stored; excluded ones are derived from the text so far, as BuildFingerprint does.
+		/// </summary>
+		private static string BuildFromStoredFingerprint(string stored, bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF)
+		{
+			// BuildFingerprint's order E, A, B, C, D, F, and the digest bytes that each excluded
+			// source takes; an excluded E is a fixed text that holds its own separator.
+			bool[] included = { includeE, includeA, includeB, includeC, includeD, includeF };
+			int[,] excludedBytes = { { 0, 0 }, { 6, 7 }, { 15, 7 }, { 2, 14 }, { 1, 9 }, { 6, 8 } };
+			string text = "";
+			for (int i = 0; i < 6; i++)
+			{
+				if (i == 0 && !includeE)
+				{
+					text = CryptoHelpers.DecryptString(1734);
+					continue;
+				}
+				if (included[i])
+				{
+					text += stored.Substring(i * 5, 4);
+				}
+				else
+				{
+					byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(text));
+					text += array[excludedBytes[i, 0]].ToString(CryptoHelpers.DecryptString(1726)) + array[excludedBytes[i, 1]].ToString(CryptoHelpers.DecryptString(1726));
+				}
+				if (i < 5)
+				{
+					text += CryptoHelpers.DecryptString(60);
+				}
+			}
+			return text;
+		}
+
+		internal static string BuildHardwareId(bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF, bool useStoredValue)
+		{
+			return BuildDigestFingerprint(hardwareId, SHA1.Create(), includeA, includeB, includeC, includeD, includeE, includeF, useStoredValue);
+		}
+
+		internal static string BuildSecondaryId(bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF, bool useStoredValue)
+		{
+			return BuildDigestFingerprint(licenseUrl, SHA256.Create(), includeA, includeB, includeC, includeD, includeE, includeF, useStoredValue);
+		}
+
+		/// <summary>
+		/// BuildFingerprint's sources, order and separators over another digest. An excluded
+		/// source takes the digest of the empty text.
+		/// </summary>
+		private static string BuildDigestFingerprint(string stored, HashAlgorithm digest, bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF, bool useStoredValue)
+		{
+			if (useStoredValue && stored != null && stored.Length >= 29)
+			{
+				return BuildFromStoredFingerprint(stored, includeA, includeB, includeC, includeD, includeE, includeF);
+			}
+			using (digest)
+			{
+				Func<bool, Func<string>, string> segment = (include, readTrait) => TraitSegment(digest.ComputeHash(Encoding.Unicode.GetBytes(include ? readTrait() : "")));
+				string separator = CryptoHelpers.DecryptString(60);
+				return segment(includeE, GetSystemSerial) + separator + segment(includeA, GetProcessorId) + separator + segment(includeB, GetAdapterAddress) + separator
+					+ segment(includeC, GetBoardSerial) + separator + segment(includeD, GetDiskSerial) + separator + segment(includeF, GetBiosSerial);
+			}
+		}
+
+		/// <summary>
+		/// The fallback key that RefreshLicenseState keeps in the record's Company field.
+		/// </summary>
+		internal static string GetMachineKey()
+		{
+			return cachedFallbackKey;
+		}
+
+		/// <summary>
+		/// The write twin of ReadNativeFile: stores the text's ASCII bytes, replacing any file, and
+		/// returns the number of bytes written. A failed open throws the path.
+		/// </summary>
+		private static uint WriteNativeFile(string source, string path, string name)
+		{
+			uint handle = CreateFile(path + CryptoHelpers.DecryptString(1944) + name, BitFlag30, 0, IntPtr.Zero, ModeCode2, 0, IntPtr.Zero);
+			if (handle == uint.MaxValue)
+			{
+				throw new Exception(path);
+			}
+			byte[] buffer = Encoding.ASCII.GetBytes(source);
+			uint written = 0u;
+			WriteFile(handle, buffer, (uint)buffer.Length, ref written, IntPtr.Zero);
+			CloseHandle(handle);
+			return written;
+		}
+	}
+}
