@@ -31,7 +31,15 @@ namespace Licensing
 
 		internal static string GetDiskSerial()
 		{
-			return ReadManagementValues("Win32_DiskDrive", "SerialNumber")[0];
+			return GetDiskSerials()[0];
+		}
+
+		/// <summary>
+		/// The serial of every disk drive.
+		/// </summary>
+		private static List<string> GetDiskSerials()
+		{
+			return ReadManagementValues("Win32_DiskDrive", "SerialNumber");
 		}
 
 		internal static string GetSystemSerial()
@@ -131,7 +139,7 @@ namespace Licensing
 		/// </summary>
 		internal static bool IsAcceptedFifthSegment(string segment)
 		{
-			return IsAcceptedSegment(segment, () => ReadManagementValues("Win32_DiskDrive", "SerialNumber"));
+			return IsAcceptedSegment(segment, GetDiskSerials);
 		}
 
 		/// <summary>
