@@ -201,14 +201,15 @@ namespace Licensing
             int range = max - min;
             // max - min overflows int when the span exceeds int.MaxValue. For example, min =
             // -2,000,000,000 and max = 2,000,000,000 give 4,000,000,000, which wraps negative.
-            // That case uses the long difference and the full unsigned word with RandomScaleAlt.
+            // That case uses the long difference and the full unsigned word with RandomScaleAlt,
+            // and adds min as a long, since the scaled draw itself can exceed int.MaxValue.
             if (range < 0)
             {
                 uint v = rngStateD;
                 v = (v ^ (v >> 19)) ^ (t ^ (t >> 8));
                 rngStateD = v;
-                return min + (int)((RandomScaleAlt * v) *
-                    (((long)max) - ((long)min)));
+                return (int)(min + (long)((RandomScaleAlt * v) *
+                    (((long)max) - ((long)min))));
             }
             else
             {
