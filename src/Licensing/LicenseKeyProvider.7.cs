@@ -554,7 +554,8 @@ namespace Licensing
 				try
 				{
 					global::System.Threading.Monitor.Enter(lockObject = registry, ref lockTaken);
-					foreach (global::System.Collections.Generic.KeyValuePair<string, OnlineSession> entry in registry)
+					// A copy, since a session that times out removes itself from the registry.
+					foreach (global::System.Collections.Generic.KeyValuePair<string, OnlineSession> entry in new global::System.Collections.Generic.List<global::System.Collections.Generic.KeyValuePair<string, OnlineSession>>(registry))
 					{
 						entry.Value.SendKeepAlive(state);
 					}
