@@ -15,14 +15,10 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Threading;
-using System.Security.Cryptography;
 using System.Security.Principal;
-using System.ServiceModel.Channels;
 
 using System.Diagnostics;
-using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Net;
 using System.Net.Sockets;
@@ -32,7 +28,6 @@ using System.Management;
 using System.Timers;
 
 using LicenseResults;
-using Licensing;
 using Timer = System.Threading.Timer;
 
 namespace Licensing

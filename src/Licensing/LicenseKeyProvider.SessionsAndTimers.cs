@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Licensing;
 
 namespace Licensing
 {
