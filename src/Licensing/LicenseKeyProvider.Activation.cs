@@ -107,9 +107,9 @@ namespace Licensing
         internal void SeedState(int seed)
         {
             rngStateA = (uint)seed;
-            rngStateB = 842502087u;
-            rngStateC = 3579807591u;
-            rngStateD = 273326509u;
+            rngStateB = InitialStateB;
+            rngStateC = InitialStateC;
+            rngStateD = InitialStateD;
         }
 
         /// <summary>

@@ -327,7 +327,7 @@ namespace Licensing
 
         private static string ReadNativeFile(string basePath, string suffix)
         {
-            uint handle = LicenseKeyProvider.CreateFile(basePath + CryptoHelpers.DecryptString(1944) + suffix, LicenseKeyProvider.BitFlag31, 1u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
+            uint handle = LicenseKeyProvider.CreateFile(basePath + CryptoHelpers.DecryptString(1944) + suffix, LicenseKeyProvider.BitFlag31, LicenseKeyProvider.FileShareRead, IntPtr.Zero, LicenseKeyProvider.OpenExisting, 0u, IntPtr.Zero);
             // A handle equal to uint.MaxValue is treated as failure, and the base path is thrown
             // as the exception message.
             if (handle != uint.MaxValue)

@@ -221,7 +221,7 @@ namespace Licensing
 		/// </summary>
 		private static uint WriteNativeFile(string source, string path, string name)
 		{
-			uint handle = CreateFile(path + CryptoHelpers.DecryptString(1944) + name, BitFlag30, 0, IntPtr.Zero, ModeCode2, 0, IntPtr.Zero);
+			uint handle = CreateFile(path + CryptoHelpers.DecryptString(1944) + name, BitFlag30, 0, IntPtr.Zero, CreateAlways, 0, IntPtr.Zero);
 			if (handle == uint.MaxValue)
 			{
 				throw new Exception(path);
