@@ -94,9 +94,9 @@ namespace Licensing
 				List<string> addresses = new List<string>();
 				for (IntPtr entry = buffer; entry != IntPtr.Zero; )
 				{
-					NativeEntry adapter = (NativeEntry)Marshal.PtrToStructure(entry, typeof(NativeEntry));
-					addresses.Add(BitConverter.ToString(adapter.Reserved, 0, (int)adapter.Flags));
-					entry = adapter.Handle;
+					IP_ADAPTER_INFO adapter = (IP_ADAPTER_INFO)Marshal.PtrToStructure(entry, typeof(IP_ADAPTER_INFO));
+					addresses.Add(BitConverter.ToString(adapter.Address, 0, (int)adapter.AddressLength));
+					entry = adapter.Next;
 				}
 				return addresses;
 			}

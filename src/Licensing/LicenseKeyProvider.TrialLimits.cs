@@ -508,76 +508,76 @@ namespace Licensing
 		}
 
 		/// <summary>
-		/// Marshalled layout. Field order and the SizeConst lengths must match the native
-		/// structure, so do not reorder, add or resize fields.
+		/// The IP_ADAPTER_INFO that GetAdaptersInfo fills. Field order and the SizeConst lengths
+		/// must match the native structure, so do not reorder, add or resize fields.
 		/// </summary>
-		internal struct NativeEntry
+		internal struct IP_ADAPTER_INFO
 		{
-			public IntPtr Handle;
+			public IntPtr Next;
 
-			public int Id;
+			public int ComboIndex;
 
 			/// <summary>
 			/// Inline buffer of 260 characters including the terminator. Longer strings are
 			/// truncated when marshalled.
 			/// </summary>
 			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
-			public string Path;
+			public string AdapterName;
 
 			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 132)]
 			public string Description;
 
-			public uint Flags;
+			public uint AddressLength;
 
 			/// <summary>
 			/// Exactly 8 bytes. The array must have this length when marshalled to native code.
 			/// </summary>
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
-			public byte[] Reserved;
+			public byte[] Address;
 
-			public int Revision;
+			public int Index;
 
-			public uint Timestamp;
+			public uint Type;
 
-			public uint Checksum;
+			public uint DhcpEnabled;
 
-			public IntPtr Context;
+			public IntPtr CurrentIpAddress;
 
-			public LicenseKeyProvider.NativeSubEntry Primary;
+			public LicenseKeyProvider.IP_ADDR_STRING IpAddressList;
 
-			public LicenseKeyProvider.NativeSubEntry Secondary;
+			public LicenseKeyProvider.IP_ADDR_STRING GatewayList;
 
-			public LicenseKeyProvider.NativeSubEntry Tertiary;
+			public LicenseKeyProvider.IP_ADDR_STRING DhcpServer;
 
-			public bool IsActive;
+			public bool HaveWins;
 
-			public LicenseKeyProvider.NativeSubEntry Left;
+			public LicenseKeyProvider.IP_ADDR_STRING PrimaryWinsServer;
 
-			public LicenseKeyProvider.NativeSubEntry Right;
+			public LicenseKeyProvider.IP_ADDR_STRING SecondaryWinsServer;
 
-			public int Width;
+			public int LeaseObtained;
 
-			public int Height;
+			public int LeaseExpires;
 		}
 
-		internal struct NativeSubEntry
+		internal struct IP_ADDR_STRING
 		{
-			public IntPtr Token;
+			public IntPtr Next;
 
-			public LicenseKeyProvider.NativeName Head;
+			public LicenseKeyProvider.IP_ADDRESS_STRING IpAddress;
 
-			public LicenseKeyProvider.NativeName Tail;
+			public LicenseKeyProvider.IP_ADDRESS_STRING IpMask;
 
-			public int Length;
+			public int Context;
 		}
 
 		/// <summary>
 		/// Fixed 16-character inline text, including the terminator.
 		/// </summary>
-		internal struct NativeName
+		internal struct IP_ADDRESS_STRING
 		{
 			[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
-			public string Text;
+			public string String;
 		}
 
 		internal partial class KeyPackage : RSA
