@@ -11,7 +11,7 @@ namespace Licensing
 
     internal partial class LicenseKeyProvider : LicenseProvider
     {
-        internal static string BuildFingerprint(bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF, bool useStoredValue)
+        internal static string BuildFingerprint(bool includeProcessor, bool includeAdapter, bool includeBoard, bool includeDisk, bool includeSystem, bool includeBios, bool useStoredValue)
         {
             bool lockTaken = false;
             string result;
@@ -25,10 +25,10 @@ namespace Licensing
                 // Anything shorter is ignored and the fingerprint is built from the flags alone.
                 if (useStoredValue && LicenseKeyProvider.cachedKey != null && LicenseKeyProvider.cachedKey.Length >= 29)
                 {
-                    return LicenseKeyProvider.BuildFromStoredFingerprint(LicenseKeyProvider.cachedKey, includeA, includeB, includeC, includeD, includeE, includeF);
+                    return LicenseKeyProvider.BuildFromStoredFingerprint(LicenseKeyProvider.cachedKey, includeProcessor, includeAdapter, includeBoard, includeDisk, includeSystem, includeBios);
                 }
                 string text = "";
-                if (includeE)
+                if (includeSystem)
                 {
                     // Indexes up to 15 are read from ComputeHash's output across the branches, so
                     // that output must be at least 16 bytes long.
@@ -40,7 +40,7 @@ namespace Licensing
                 {
                     text = CryptoHelpers.DecryptString(1734);
                 }
-                if (includeA)
+                if (includeProcessor)
                 {
                     byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetProcessorId()));
                     text += array[3].ToString(CryptoHelpers.DecryptString(1726));
@@ -55,7 +55,7 @@ namespace Licensing
                     text += array[6].ToString(CryptoHelpers.DecryptString(1726));
                     text = text + array[7].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
-                if (includeB)
+                if (includeAdapter)
                 {
                     byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetAdapterAddress()));
                     text += array[3].ToString(CryptoHelpers.DecryptString(1726));
@@ -67,7 +67,7 @@ namespace Licensing
                     text += array[15].ToString(CryptoHelpers.DecryptString(1726));
                     text = text + array[7].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
-                if (includeC)
+                if (includeBoard)
                 {
                     byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetBoardSerial()));
                     text += array[3].ToString(CryptoHelpers.DecryptString(1726));
@@ -79,7 +79,7 @@ namespace Licensing
                     text += array[2].ToString(CryptoHelpers.DecryptString(1726));
                     text = text + array[14].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
-                if (includeD)
+                if (includeDisk)
                 {
                     byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetDiskSerial()));
                     text += array[3].ToString(CryptoHelpers.DecryptString(1726));
@@ -92,7 +92,7 @@ namespace Licensing
                     text = text + array[9].ToString(CryptoHelpers.DecryptString(1726)) + CryptoHelpers.DecryptString(60);
                 }
                 // The last segment gets no trailing separator, unlike the five before it.
-                if (includeF)
+                if (includeBios)
                 {
                     byte[] array = CryptoHelpers.ComputeHash(Encoding.Unicode.GetBytes(LicenseKeyProvider.GetBiosSerial()));
                     text += array[3].ToString(CryptoHelpers.DecryptString(1726));

@@ -147,16 +147,17 @@ namespace Licensing
 		/// stored, a fingerprint built with all six sources. Included segments are copied from
 		/// stored; excluded ones are derived from the text so far, as BuildFingerprint does.
 		/// </summary>
-		private static string BuildFromStoredFingerprint(string stored, bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF)
+		private static string BuildFromStoredFingerprint(string stored, bool includeProcessor, bool includeAdapter, bool includeBoard, bool includeDisk, bool includeSystem, bool includeBios)
 		{
-			// BuildFingerprint's order E, A, B, C, D, F, and the digest bytes that each excluded
-			// source takes; an excluded E is a fixed text that holds its own separator.
-			bool[] included = { includeE, includeA, includeB, includeC, includeD, includeF };
+			// BuildFingerprint's order system, processor, adapter, board, disk, BIOS, and the digest
+			// bytes that each excluded source takes; an excluded system serial is a fixed text that
+			// holds its own separator.
+			bool[] included = { includeSystem, includeProcessor, includeAdapter, includeBoard, includeDisk, includeBios };
 			int[,] excludedBytes = { { 0, 0 }, { 6, 7 }, { 15, 7 }, { 2, 14 }, { 1, 9 }, { 6, 8 } };
 			string text = "";
 			for (int i = 0; i < 6; i++)
 			{
-				if (i == 0 && !includeE)
+				if (i == 0 && !includeSystem)
 				{
 					text = CryptoHelpers.DecryptString(1734);
 					continue;
@@ -178,32 +179,32 @@ namespace Licensing
 			return text;
 		}
 
-		internal static string BuildHardwareId(bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF, bool useStoredValue)
+		internal static string BuildHardwareId(bool includeProcessor, bool includeAdapter, bool includeBoard, bool includeDisk, bool includeSystem, bool includeBios, bool useStoredValue)
 		{
-			return BuildDigestFingerprint(hardwareId, SHA1.Create(), includeA, includeB, includeC, includeD, includeE, includeF, useStoredValue);
+			return BuildDigestFingerprint(hardwareId, SHA1.Create(), includeProcessor, includeAdapter, includeBoard, includeDisk, includeSystem, includeBios, useStoredValue);
 		}
 
-		internal static string BuildSecondaryId(bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF, bool useStoredValue)
+		internal static string BuildSecondaryId(bool includeProcessor, bool includeAdapter, bool includeBoard, bool includeDisk, bool includeSystem, bool includeBios, bool useStoredValue)
 		{
-			return BuildDigestFingerprint(licenseUrl, SHA256.Create(), includeA, includeB, includeC, includeD, includeE, includeF, useStoredValue);
+			return BuildDigestFingerprint(licenseUrl, SHA256.Create(), includeProcessor, includeAdapter, includeBoard, includeDisk, includeSystem, includeBios, useStoredValue);
 		}
 
 		/// <summary>
 		/// BuildFingerprint's sources, order and separators over another digest. An excluded
 		/// source takes the digest of the empty text.
 		/// </summary>
-		private static string BuildDigestFingerprint(string stored, HashAlgorithm digest, bool includeA, bool includeB, bool includeC, bool includeD, bool includeE, bool includeF, bool useStoredValue)
+		private static string BuildDigestFingerprint(string stored, HashAlgorithm digest, bool includeProcessor, bool includeAdapter, bool includeBoard, bool includeDisk, bool includeSystem, bool includeBios, bool useStoredValue)
 		{
 			if (useStoredValue && stored != null && stored.Length >= 29)
 			{
-				return BuildFromStoredFingerprint(stored, includeA, includeB, includeC, includeD, includeE, includeF);
+				return BuildFromStoredFingerprint(stored, includeProcessor, includeAdapter, includeBoard, includeDisk, includeSystem, includeBios);
 			}
 			using (digest)
 			{
 				Func<bool, Func<string>, string> segment = (include, readTrait) => TraitSegment(digest.ComputeHash(Encoding.Unicode.GetBytes(include ? readTrait() : "")));
 				string separator = CryptoHelpers.DecryptString(60);
-				return segment(includeE, GetSystemSerial) + separator + segment(includeA, GetProcessorId) + separator + segment(includeB, GetAdapterAddress) + separator
-					+ segment(includeC, GetBoardSerial) + separator + segment(includeD, GetDiskSerial) + separator + segment(includeF, GetBiosSerial);
+				return segment(includeSystem, GetSystemSerial) + separator + segment(includeProcessor, GetProcessorId) + separator + segment(includeAdapter, GetAdapterAddress) + separator
+					+ segment(includeBoard, GetBoardSerial) + separator + segment(includeDisk, GetDiskSerial) + separator + segment(includeBios, GetBiosSerial);
 			}
 		}
 
