@@ -442,7 +442,7 @@ namespace Licensing
 			{
 				if (CryptoHelpers.GetAssemblyLocation(n.Assembly).ToString().Length > 0 && File.Exists(CryptoHelpers.GetAssemblyLocation(n.Assembly).ToString()))
 				{
-					SafeGetInt(Path.GetDirectoryName(CryptoHelpers.GetAssemblyLocation(n.Assembly).ToString()), q, e.EncryptLicense(LicenseKeyBlob, SecondaryKeyBlob));
+					SafeWriteString(Path.GetDirectoryName(CryptoHelpers.GetAssemblyLocation(n.Assembly).ToString()), q, e.EncryptLicense(LicenseKeyBlob, SecondaryKeyBlob));
 				}
 			}
 			catch
@@ -510,7 +510,7 @@ namespace Licensing
 						try
 						{
 							// Unlike the search, a failed write moves on to the next letter.
-							SafeGetInt(s[0], n, o);
+							SafeWriteString(s[0], n, o);
 							break;
 						}
 						catch

@@ -14,7 +14,6 @@ namespace Licensing
         internal static string BuildFingerprint(bool includeProcessor, bool includeAdapter, bool includeBoard, bool includeDisk, bool includeSystem, bool includeBios, bool useStoredValue)
         {
             bool lockTaken = false;
-            string result;
             object lockObject = null;
             try
             {
@@ -104,7 +103,7 @@ namespace Licensing
                     text += array[6].ToString(CryptoHelpers.DecryptString(1726));
                     text += array[8].ToString(CryptoHelpers.DecryptString(1726));
                 }
-                result = text;
+                return text;
             }
             finally
             {
@@ -113,7 +112,6 @@ namespace Licensing
                     Monitor.Exit(lockObject);
                 }
             }
-            return result;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -243,15 +241,15 @@ namespace Licensing
         }
 
         /// <summary>
-        /// Any failure yields 0, so callers cannot tell a failed read from a stored value of 0.
+        /// Writes source to the file name under path. Any failure yields 0 bytes written instead
+        /// of an exception.
         /// </summary>
-        internal static uint SafeGetInt(string path, string name, string source)
+        internal static uint SafeWriteString(string path, string name, string source)
         {
             uint result;
             try
             {
-                uint num = LicenseKeyProvider.WriteNativeFile(source, path, name);
-                result = num;
+                result = LicenseKeyProvider.WriteNativeFile(source, path, name);
             }
             catch
             {
@@ -295,24 +293,21 @@ namespace Licensing
 
         internal static byte[] ReadFileBytes(string path)
         {
-            byte[] result;
             using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                int num = 0;
-                long length = fileStream.Length;
-                int num2 = (int)length;
-                byte[] array = new byte[num2];
+                int offset = 0;
+                int remaining = (int)fileStream.Length;
+                byte[] bytes = new byte[remaining];
                 // Read may return fewer bytes than requested, so reading continues until the whole
                 // reported length has been filled.
-                while (num2 > 0)
+                while (remaining > 0)
                 {
-                    int num3 = fileStream.Read(array, num, num2);
-                    num += num3;
-                    num2 -= num3;
+                    int read = fileStream.Read(bytes, offset, remaining);
+                    offset += read;
+                    remaining -= read;
                 }
-                result = array;
+                return bytes;
             }
-            return result;
         }
 
         public static void WriteFileBytes(string path, byte[] data)
