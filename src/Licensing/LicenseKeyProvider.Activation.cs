@@ -46,10 +46,10 @@ namespace Licensing
             // Encoding.Default is the machine's ANSI code page, so the same text can give
             // different bytes, and so different hex, on machines with other code pages.
             byte[] bytes = Encoding.Default.GetBytes(str);
-            byte[] hash = ProtectionRuntime.CryptoHelpers.Encrypt(bytes);
+            byte[] encrypted = ProtectionRuntime.CryptoHelpers.Encrypt(bytes);
             // BitConverter.ToString writes two uppercase hex digits per byte. Every occurrence of
-            // the string from GetString(60) is then removed.
-            return BitConverter.ToString(hash).Replace(
+            // the string from DecryptString(60) is then removed.
+            return BitConverter.ToString(encrypted).Replace(
 				ProtectionRuntime.CryptoHelpers.DecryptString(60),
 				"");
         }
@@ -80,24 +80,22 @@ namespace Licensing
                 return directory;
             }
 
-            string CodeBase =
-
-					Assembly.GetExecutingAssembly().CodeBase;
+            string codeBase = Assembly.GetExecutingAssembly().CodeBase;
                 // Replace removes every occurrence of this string, not just the leading one.
-                if (CodeBase.StartsWith(ProtectionRuntime.CryptoHelpers.DecryptString(66)))
+                if (codeBase.StartsWith(ProtectionRuntime.CryptoHelpers.DecryptString(66)))
                 {
-                    CodeBase = CodeBase.Replace(ProtectionRuntime.CryptoHelpers.DecryptString(66),
+                    codeBase = codeBase.Replace(ProtectionRuntime.CryptoHelpers.DecryptString(66),
 						"");
                 }
                 else
                 {
                     // When CodeBase lacks that prefix, the manifest module's file path is used
                     // instead.
-                    CodeBase =
+                    codeBase =
 						Assembly.GetExecutingAssembly().ManifestModule.FullyQualifiedName;
                 }
 
-            return Path.GetDirectoryName(CodeBase);
+            return Path.GetDirectoryName(codeBase);
         }
 
         /// <summary>

@@ -266,26 +266,26 @@ internal partial class LicenseKeyProvider : LicenseProvider
 			}
 		}
 	}
-	internal static string GetLicenseErrorMessage(string s1)
+	internal static string GetLicenseErrorMessage(string typeName)
 	{
 		// The directory comes from the current LicenseManager context, so the message reflects
 		// design-time versus runtime usage.
-		string str = LicenseKeyProvider.GetLicenseDirectory(LicenseManager.CurrentContext);
+		string directory = LicenseKeyProvider.GetLicenseDirectory(LicenseManager.CurrentContext);
 		// Format arguments: {0} is the license directory, {1} is the assembly name, a fixed
-		// separator and the caller's suffix.
-		return string.Format(ProtectionRuntime.CryptoHelpers.DecryptString(0), str, Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.DecryptString(26) + s1);
+		// separator and the type name.
+		return string.Format(ProtectionRuntime.CryptoHelpers.DecryptString(0), directory, Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.DecryptString(26) + typeName);
 	}
-	internal static string GetLicenseWarningMessage(string s1)
+	internal static string GetLicenseWarningMessage(string typeName)
 	{
-		string str = LicenseKeyProvider.GetLicenseDirectory(LicenseManager.CurrentContext);
+		string directory = LicenseKeyProvider.GetLicenseDirectory(LicenseManager.CurrentContext);
 		// Same layout as the error message but with a different format string.
-		return string.Format(ProtectionRuntime.CryptoHelpers.DecryptString(32), str, Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.DecryptString(26) + s1);
+		return string.Format(ProtectionRuntime.CryptoHelpers.DecryptString(32), directory, Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.DecryptString(26) + typeName);
 	}
-	internal static string GetTempLicenseMessage(string s1)
+	internal static string GetTempLicenseMessage(string typeName)
 	{
 		// Like the error message, but {0} is the user's temp folder instead of the license
 		// directory.
-		return string.Format(ProtectionRuntime.CryptoHelpers.DecryptString(0), System.IO.Path.GetTempPath(), Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.DecryptString(26) + s1);
+		return string.Format(ProtectionRuntime.CryptoHelpers.DecryptString(0), System.IO.Path.GetTempPath(), Type.GetTypeFromHandle(MetadataResolver.GetTypeHandle(33554436)).Assembly.GetName().Name + ProtectionRuntime.CryptoHelpers.DecryptString(26) + typeName);
 	}
 }
 }
