@@ -365,20 +365,20 @@ namespace Licensing
         }
 
         /// <summary>
-        /// Compares count bytes of source starting at start with pattern starting at sourceOffset.
-        /// A range running past either array gives false instead of throwing. A count of 0 gives
-        /// true.
+        /// Compares count bytes of source starting at sourceStart with pattern starting at
+        /// patternStart. A range running past either array gives false instead of throwing. A
+        /// count of 0 gives true.
         /// </summary>
-        private static bool BytesMatchAt(byte[] source, byte[] pattern, int start, int sourceOffset, int count)
+        private static bool BytesMatchAt(byte[] source, byte[] pattern, int sourceStart, int patternStart, int count)
         {
-            if (start + count > source.Length ||
-                sourceOffset + count > pattern.Length)
+            if (sourceStart + count > source.Length ||
+                patternStart + count > pattern.Length)
             {
                 return false;
             }
 
             for (int i = 0; i < count; i++)
-                if (source[start + i] != pattern[sourceOffset + i])
+                if (source[sourceStart + i] != pattern[patternStart + i])
                     return false;
 
             return true;
